@@ -26,16 +26,16 @@ namespace CWPDFGenerator
             NamedPipeClientStream pipeClient = null;
             int timer = retryTimeout;
             
-            // The timer only drops by the sleep time, so time spent inside a failed Connect is not
-            // counted against the timeout.
+            // Each failed attempt waits retryInterval inside Connect, and the timer drops by that
+            // much.
             while (pipeClient == null && timer > 0)
             {
                 try
                 {
-                    // Creates a client for a pipe on the local machine. Connect() with no argument
-                    // waits until the server side is available.
+                    // Creates a client for a pipe on the local machine and waits at most
+                    // retryInterval for the server side to be available.
                     pipeClient = new NamedPipeClientStream(pipeName);
-                    pipeClient.Connect();
+                    pipeClient.Connect(retryInterval);
                 }
                 catch // not (yet) created
                 {
@@ -44,7 +44,6 @@ namespace CWPDFGenerator
                         pipeClient.Dispose();
                         pipeClient = null;
                     }
-                    Thread.Sleep(retryInterval);
                     timer -= retryInterval;
                 }
             }

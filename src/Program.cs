@@ -45,10 +45,6 @@ namespace CWPDFGenerator
                             htmlContent = File.ReadAllText(inputname, Encoding.UTF8);
                             // File.ReadAllText returns an empty string rather than null for an
                             // empty file, so an empty file is passed on to the converter.
-                            if (htmlContent == null)
-                            {
-                                PrintErrorAndExit("No text in the pipe " + inputname);
-                            }
                         }
                         else
                         {
@@ -57,9 +53,13 @@ namespace CWPDFGenerator
                     }
                     else if (inputType == "/pipe")
                     {
-                        // This can return null if no pipe connection was made within the retry
-                        // window. The null then goes straight to Convert2PDF.
+                        // This returns null if no pipe connection was made within the retry
+                        // window.
                         htmlContent = PipeClient.ReadFromPipe(inputname);
+                        if (htmlContent == null)
+                        {
+                            PrintErrorAndExit("No text in the pipe " + inputname);
+                        }
                     }
                     else
                     {
