@@ -145,7 +145,7 @@ namespace HiQPdf
             };
             await using IBrowser browser = await Puppeteer.LaunchAsync(launchOptions);
             await using IPage page = await browser.NewPageAsync();
-            await page.SetContentAsync(html, new NavigationOptions { Timeout = HtmlLoadedTimeout * 1000 });
+            await page.SetContentAsync(html, new SetContentOptions { Timeout = HtmlLoadedTimeout * 1000 });
             await page.EvaluateExpressionAsync(AddEvaluationNotice);
             await page.PdfAsync(pdfFile, new PdfOptions
             {
