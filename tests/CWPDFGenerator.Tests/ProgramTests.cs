@@ -45,7 +45,7 @@ namespace CWPDFGenerator.Tests
             using Process process = Process.Start(start);
             if (!process.WaitForExit(60000))
             {
-                process.Kill();
+                process.Kill(true);
             }
             string error = process.StandardError.ReadToEnd();
             process.WaitForExit();
