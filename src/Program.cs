@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.IO;
+using System.Globalization;
 using HiQPdf;
 
 namespace CWPDFGenerator
@@ -120,8 +121,8 @@ namespace CWPDFGenerator
         /// <summary>
         /// Expects "/margins=top:bottom:left:right", for example "/margins=1.5:1.5:3:2". Fewer than
         /// four parts throws IndexOutOfRangeException, which goes to the catch and exits. Extra
-        /// parts are ignored. float.Parse uses the current culture, so the decimal separator
-        /// depends on the machine.
+        /// parts are ignored. The decimal separator is always the dot, whatever the machine's
+        /// culture.
         /// </summary>
         static bool SetMargins(string margins)
         {
@@ -132,10 +133,10 @@ namespace CWPDFGenerator
                 {
                     string margins_string = margins.Substring("/margins=".Length);
                     string[] margins_array = margins_string.Split(':');
-                    margin_top = float.Parse(margins_array[0]);
-                    margin_bottom = float.Parse(margins_array[1]);
-                    margin_left = float.Parse(margins_array[2]);
-                    margin_right = float.Parse(margins_array[3]);
+                    margin_top = float.Parse(margins_array[0], CultureInfo.InvariantCulture);
+                    margin_bottom = float.Parse(margins_array[1], CultureInfo.InvariantCulture);
+                    margin_left = float.Parse(margins_array[2], CultureInfo.InvariantCulture);
+                    margin_right = float.Parse(margins_array[3], CultureInfo.InvariantCulture);
                 }
                 // Returns true or never returns at all, because the catch exits the process. The
                 // false check in Main is therefore never reached.
@@ -328,9 +329,11 @@ namespace CWPDFGenerator
             converter.Document.PageSize = pdf_size;
             converter.Document.PageOrientation = pdf_orientation;
             converter.Document.PdfStandard = PdfStandard.Pdf;
-            // PdfMargins takes left, right, top, bottom, which is a different order from the
-            // "/margins" switch (top:bottom:left:right).
-            converter.Document.Margins = new PdfMargins(margin_left, margin_right, margin_top, margin_bottom);
+            // PdfMargins takes left, right, top, bottom in points, which is a different order and
+            // unit from the "/margins" switch (top:bottom:left:right in centimeters).
+            const float pointsPerCentimeter = 72 / 2.54f;
+            converter.Document.Margins = new PdfMargins(margin_left * pointsPerCentimeter, margin_right * pointsPerCentimeter,
+                margin_top * pointsPerCentimeter, margin_bottom * pointsPerCentimeter);
             converter.Document.FontEmbedding = true;
             converter.TriggerMode = ConversionTriggerMode.Auto;
             // With OpenPassword set to the empty string, the branch below is never taken, so no

@@ -62,7 +62,7 @@ namespace HiQPdf
     }
 
     /// <summary>
-    /// Blank paper on each side of the content, in centimetres.
+    /// Blank paper on each side of the content, in points.
     /// </summary>
     public class PdfMargins
     {
@@ -101,7 +101,6 @@ namespace HiQPdf
     {
         const string ChromiumPath = "/usr/bin/chromium";
         const float PointsPerPixel = 0.75f;
-        const float PointsPerCentimetre = 72 / 2.54f;
 
         // A position:fixed element is printed on every page.
         const string AddEvaluationNotice =
@@ -134,7 +133,7 @@ namespace HiQPdf
             PdfMargins margins = Document.Margins;
             // Chromium lays the HTML out across the page's content width divided by the scale, so
             // this scale makes the layout BrowserWidth pixels wide; Chromium takes only 0.1 to 2.
-            float contentWidth = (width - (margins.Left + margins.Right) * PointsPerCentimetre) / PointsPerPixel;
+            float contentWidth = (width - margins.Left - margins.Right) / PointsPerPixel;
             decimal scale = Math.Clamp((decimal)(contentWidth / BrowserWidth), 0.1m, 2m);
 
             LaunchOptions launchOptions = new LaunchOptions
@@ -155,10 +154,10 @@ namespace HiQPdf
                 PrintBackground = true,
                 MarginOptions = new MarginOptions
                 {
-                    Top = Centimetres(margins.Top),
-                    Bottom = Centimetres(margins.Bottom),
-                    Left = Centimetres(margins.Left),
-                    Right = Centimetres(margins.Right),
+                    Top = Points(margins.Top),
+                    Bottom = Points(margins.Bottom),
+                    Left = Points(margins.Left),
+                    Right = Points(margins.Right),
                 },
             });
         }
@@ -166,11 +165,6 @@ namespace HiQPdf
         static string Points(float value)
         {
             return (value / 72).ToString(CultureInfo.InvariantCulture) + "in";
-        }
-
-        static string Centimetres(float value)
-        {
-            return value.ToString(CultureInfo.InvariantCulture) + "cm";
         }
     }
 }

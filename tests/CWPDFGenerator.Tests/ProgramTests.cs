@@ -37,6 +37,9 @@ namespace CWPDFGenerator.Tests
         static (int exitCode, string error) Run(params string[] args)
         {
             ProcessStartInfo start = new ProcessStartInfo("dotnet") { RedirectStandardError = true };
+            // A culture whose decimal separator is the comma, where the switches must still read
+            // the same as on any other machine.
+            start.Environment["LC_ALL"] = "de_DE.UTF-8";
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "CWPDFGenerator.dll"));
             foreach (string arg in args)
             {
@@ -110,11 +113,11 @@ namespace CWPDFGenerator.Tests
         [Fact]
         public void MarginsLeaveBlankPaper()
         {
-            Assert.Equal(0, Run("/file", page, pdf, "/margins=2:1:3:1").exitCode);
+            Assert.Equal(0, Run("/file", page, pdf, "/margins=2:1:3.5:1").exitCode);
 
             // Centimetres to points; Chromium rounds each margin to whole pixels (0.75 point).
             Word word = FirstPage(pdf).GetWords().First(w => w.Text == "Grüße");
-            Assert.InRange(word.BoundingBox.Left, 3 * 72 / 2.54 - 0.75, 3 * 72 / 2.54 + 2);
+            Assert.InRange(word.BoundingBox.Left, 3.5 * 72 / 2.54 - 0.75, 3.5 * 72 / 2.54 + 2);
             Assert.InRange(842 - word.BoundingBox.Top, 2 * 72 / 2.54 - 0.75, 2 * 72 / 2.54 + 4);
         }
 
