@@ -50,21 +50,26 @@ namespace CWPDFGenerator
 
             if (pipeClient != null)
             {
-                byte[] datalen = new byte[4];
-                // BitConverter reads the length in the machine's byte order, so on x86 the sender
-                // must write it little-endian. A short read leaves the rest of the buffer at zero.
-                ReadFully(pipeClient, datalen, 4);
-                int textsize = BitConverter.ToInt32(datalen, 0);
+                try
+                {
+                    byte[] datalen = new byte[4];
+                    // BitConverter reads the length in the machine's byte order, so on x86 the sender
+                    // must write it little-endian. A short read leaves the rest of the buffer at zero.
+                    ReadFully(pipeClient, datalen, 4);
+                    int textsize = BitConverter.ToInt32(datalen, 0);
 
-                // A negative length makes this allocation throw. Nothing here catches that
-                // exception.
-                byte[] byteHtml = new byte[textsize];
-                int received = ReadFully(pipeClient, byteHtml, textsize);
-                // Only the bytes actually received are decoded. If the writer closes early, the
-                // text is truncated rather than the call failing.
-                html_text = Encoding.UTF8.GetString(byteHtml, 0, received);
-
-                pipeClient.Close();
+                    // A negative length makes this allocation throw. Nothing here catches that
+                    // exception, but the finally below still closes the pipe.
+                    byte[] byteHtml = new byte[textsize];
+                    int received = ReadFully(pipeClient, byteHtml, textsize);
+                    // Only the bytes actually received are decoded. If the writer closes early, the
+                    // text is truncated rather than the call failing.
+                    html_text = Encoding.UTF8.GetString(byteHtml, 0, received);
+                }
+                finally
+                {
+                    pipeClient.Close();
+                }
             }
 
             return html_text;
