@@ -34,9 +34,9 @@ namespace CWPDFGenerator
             {
                 if (args.Length >= 3)
                 {
-                    string inputType = (string)args[0];
-                    string inputname = (string)args[1];
-                    string targetFile = (string)args[2];
+                    string inputType = args[0];
+                    string inputname = args[1];
+                    string targetFile = args[2];
                     
                     string htmlContent = null;
                     if (inputType == "/file")
@@ -71,7 +71,7 @@ namespace CWPDFGenerator
                     // with the usage text, even after a valid input was read.
                     for (int i = 3; i < args.Length; i++)
                     {
-                        string var = (string)args[i];
+                        string var = args[i];
                         if (var.StartsWith("/margins="))
                         {
                             if (SetMargins(var) == false)
