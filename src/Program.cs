@@ -71,28 +71,28 @@ namespace CWPDFGenerator
                     // with the usage text, even after a valid input was read.
                     for (int i = 3; i < args.Length; i++)
                     {
-                        string var = args[i];
-                        if (var.StartsWith("/margins="))
+                        string option = args[i];
+                        if (option.StartsWith("/margins="))
                         {
-                            if (SetMargins(var) == false)
+                            if (SetMargins(option) == false)
                             {
                                 PrintUsageAndExit();
                             }
                         }
-                        else if (var.StartsWith("/format="))
+                        else if (option.StartsWith("/format="))
                         {
-                            if (SetFormat(var) == false)
+                            if (SetFormat(option) == false)
                             {
                                 PrintUsageAndExit();
                             }
                         }
-                        else if (var == "/landscape")
+                        else if (option == "/landscape")
                         {
                             pdf_orientation = PdfPageOrientation.Landscape;
                         }
-                        else if (var.StartsWith("/htmlwidth="))
+                        else if (option.StartsWith("/htmlwidth="))
                         {
-                            if (SetHtmlWidth(var) == false)
+                            if (SetHtmlWidth(option) == false)
                             {
                                 PrintUsageAndExit();
                             }
