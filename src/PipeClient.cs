@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Text;
-using System.Threading;
 
 namespace CWPDFGenerator
 {
